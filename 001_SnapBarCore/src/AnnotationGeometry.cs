@@ -59,7 +59,7 @@ public static class AnnotationGeometry
                 break;
             }
 
-            case EditorTool.Rect:
+            case EditorTool.Rectangle:
                 path.AddRect(ScaledRect(annotation, scale));
                 break;
 
@@ -123,7 +123,7 @@ public static class AnnotationGeometry
 
     /// <summary>Outer radius of a stamp/dot/check badge (stamps are a little larger).</summary>
     public static double BadgeRadius(Annotation annotation) =>
-        annotation.Tool == EditorTool.Stamp && annotation.Stamp != StampKind.None
+        annotation.Tool == EditorTool.Stamp && annotation.Stamp != StampType.NumberCircle
             ? DotRadius(annotation) * 1.3
             : DotRadius(annotation);
 
@@ -290,7 +290,7 @@ public static class AnnotationGeometry
                 return new() { c, new PointD(c.X, c.Y - r), new PointD(c.X + r, c.Y), new PointD(c.X, c.Y + r), new PointD(c.X - r, c.Y) };
             }
 
-            case EditorTool.Rect:
+            case EditorTool.Rectangle:
             case EditorTool.Blur:
             {
                 var r = annotation.Rect;
@@ -367,7 +367,7 @@ public static class AnnotationGeometry
                 // Width*2 is half of the 4x highlighter stroke from StrokeWidth.
                 return Distance(p, annotation.Points) <= tolerance + annotation.Width * 2;
 
-            case EditorTool.Rect:
+            case EditorTool.Rectangle:
             {
                 var r = annotation.Rect;
                 // A filled rect hits anywhere in its interior padded by tolerance.

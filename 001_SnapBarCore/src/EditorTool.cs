@@ -3,6 +3,10 @@ namespace SnapBar.Core;
 /// <summary>The annotation tools.</summary>
 public enum EditorTool
 {
+    /// <summary>
+    /// Select is the zero value and so the default of an unset field.
+    /// </summary>
+    Select,
     Editor,
     Line,
     Arrow,
@@ -21,6 +25,8 @@ public enum EditorTool
     Focus,
     Polygon,
     Error,
+    Check,
+    Crop,
 }
 
 /// <summary>
@@ -35,7 +41,7 @@ public static class EditorToolExtensions
 
     /// <summary>Whether the tool's annotations are vertex-editable.</summary>
     public static bool IsVertexEditable(this EditorTool tool) =>
-        tool is EditorTool.Rectangle or EditorTool.Ellipse or EditorTool.Polygon;
+        tool is EditorTool.Line or EditorTool.Arrow or EditorTool.Polygon;
 
     /// <summary>The value's name with its first letter lower-cased.</summary>
     public static string RawValue<T>(this T value) where T : struct, Enum
@@ -50,7 +56,7 @@ public static class EditorToolExtensions
     /// Inverse of RawValue by linear search over all members; returns null when no member matches,
     /// including for an empty string.
     /// </summary>
-    public static T? FromRawValue<T>(string raw) where T : struct, Enum
+    public static T? FromRawValue<T>(this string raw) where T : struct, Enum
     {
         foreach (var value in Enum.GetValues<T>())
             if (value.RawValue() == raw) return value;

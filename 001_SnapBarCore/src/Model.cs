@@ -1,38 +1,5 @@
 namespace SnapBar.Core;
 
-/// <summary>A point in image-pixel space.</summary>
-public readonly record struct PointD(double X, double Y)
-{
-    public static readonly PointD Zero = new(0, 0);
-}
-
-public readonly record struct SizeD(double Width, double Height);
-
-/// <summary>An axis-aligned rectangle in image-pixel space.</summary>
-public readonly record struct RectD(double X, double Y, double Width, double Height)
-{
-    /// <summary>
-    /// Min/Max make the edges correct even when Width or Height is negative, so a rectangle drawn
-    /// right-to-left still yields MinX &lt; MaxX.
-    /// </summary>
-    public double MinX => Math.Min(X, X + Width);
-    public double MinY => Math.Min(Y, Y + Height);
-    public double MaxX => Math.Max(X, X + Width);
-    public double MaxY => Math.Max(Y, Y + Height);
-    public double MidX => (MinX + MaxX) / 2.0;
-    public double MidY => (MinY + MaxY) / 2.0;
-
-    /// <summary>
-    /// Always normalized: points (10, 40) and (4, 20) give X 4, Y 20, Width 6, Height 20.
-    /// </summary>
-    public static RectD FromPoints(PointD a, PointD b) =>
-        new(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Abs(b.X - a.X), Math.Abs(b.Y - a.Y));
-
-    /// <summary>Builds a normalized (positive-size) rectangle from left/top/right/bottom.</summary>
-    public static RectD FromLTRB(double left, double top, double right, double bottom) =>
-        new(Math.Min(left, right), Math.Min(top, bottom), Math.Abs(right - left), Math.Abs(bottom - top));
-}
-
 public sealed class Annotation
 {
     public Guid Id { get; init; } = Guid.NewGuid();
@@ -120,9 +87,6 @@ public sealed class Annotation
         return copy;
     }
 }
-
-/// <summary>Handles for resizing via the selection rectangle.</summary>
-public enum ResizeHandle { TopLeft, Top, TopRight, Right, BottomRight, Bottom, BottomLeft, Left }
 
 public static class ResizeHandleExtensions
 {

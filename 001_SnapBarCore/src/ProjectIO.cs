@@ -194,6 +194,40 @@ public static class ProjectIO
         return (legacy.BaseImagePng, legacyAnnotations);
     }
 
+    // ---- save ----
+
+    /// <summary>
+    /// The inverse of Load: blob 0 is the base image, and each image annotation's PNG follows
+    /// it, its index written to that annotation's imageBlob.
+    /// </summary>
+    public static byte[] Save(byte[] baseImagePng, IEnumerable<Annotation> annotations)
+    {
+        var blobs = new List<byte[]> { baseImagePng };
+        var manifest = new Manifest();
+        foreach (var annotation in annotations)
+        {
+            var dto = AnnotationDto.From(annotation);
+            if (annotation.Tool == EditorTool.Image && annotation.ImagePng is { Length: > 0 } png)
+            {
+                dto.ImageBlob = blobs.Count;
+                blobs.Add(png);
+            }
+            manifest.Annotations.Add(dto);
+        }
+        manifest.BlobSizes = blobs.Select(b => b.Length).ToList();
+        var json = JsonSerializer.SerializeToUtf8Bytes(manifest, JsonOptions);
+
+        var header = new byte[16];
+        Magic.CopyTo(header, 0);
+        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(4, 4), 2);
+        BinaryPrimitives.WriteUInt64LittleEndian(header.AsSpan(8, 8), (ulong)json.Length);
+        using var stream = new MemoryStream();
+        stream.Write(header);
+        stream.Write(json);
+        foreach (var blob in blobs) stream.Write(blob);
+        return stream.ToArray();
+    }
+
     /// <summary>ImageAnnotationCodable-equivalent [x,y] pair for CGPoint.</summary>
     private sealed class CGPointConverter : JsonConverter<PointD>
     {

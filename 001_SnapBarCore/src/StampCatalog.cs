@@ -1,27 +1,5 @@
 namespace SnapBar.Core;
 
-/// <summary>The stamp categories.</summary>
-public enum StampCategory { General, Security, Access, Cameras, Fire, Network }
-
-/// <summary>The stamp kinds.</summary>
-public enum StampType
-{
-    /// <summary>
-    /// Member order sets the raw numeric values; Category and Title map by name, so new members
-    /// must be added to both switches.
-    /// </summary>
-    NumberCircle, CheckMark, CheckBox, CheckCircle, CircleSlash,
-    DoorContact, MotionDetector, GlassBreak, Keypad, Siren, PanicButton, AlarmPanel, BeamSensor,
-    AccessReader, AccessDoor, Maglock, Strike, RimStrike, Button, Rex, Biometric, Intercom,
-    Turnstile, Ept,
-    CameraBox, Camera360, CameraDome, CameraPTZ, CameraBullet, CameraThermal,
-    SmokeDetector, HeatDetector, PullStation, HornStrobe, Facp, Sprinkler, FireExtinguisher,
-    /// <summary>
-    /// The last member, Ups, relies on the default arm of Title for its text.
-    /// </summary>
-    Rack, NetworkSwitch, Router, Wap, Server, Workstation, DataOutlet, Nvr, Ups,
-}
-
 /// <summary>
 /// Category groups stamps for the picker; anything not listed falls into Network by default.
 /// </summary>

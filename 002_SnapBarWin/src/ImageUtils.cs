@@ -55,7 +55,7 @@ public static class ImageUtils
 		var data = new DataObject();
 		data.SetImage(image);
 		// Both formats go in one data object, so a paste target picks whichever it understands.
-		data.SetData("PNG", new MemoryStream(PngData(image)), copy: false);
+		data.SetData("PNG", new MemoryStream(PngData(image)), autoConvert: false);
 		// copy: true keeps the data on the clipboard after the app exits.
 		Clipboard.SetDataObject(data, copy: true);
 	}

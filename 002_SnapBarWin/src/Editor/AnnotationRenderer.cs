@@ -130,7 +130,7 @@ public static class AnnotationRenderer
                     dc.DrawImage(source, new System.Windows.Rect(0, 0, model.ImageSize.Width * scale, model.ImageSize.Height * scale));
                     break;
                 }
-                case EditorTool.Paste:
+                case EditorTool.Image:
                 {
                     // A paste without decodable image data breaks out and draws nothing. A clip
                     // path needs at least three points, so with fewer it returns.
@@ -151,14 +151,14 @@ public static class AnnotationRenderer
                     dc.DrawImage(cached, new System.Windows.Rect(ifr.X * scale, ifr.Y * scale, ifr.Width * scale, ifr.Height * scale));
                     break;
                 }
-                case EditorTool.StepDot:
-                case EditorTool.NumberMark:
+                case EditorTool.Dot:
+                case EditorTool.Check:
                     DrawDot(dc, annotation, scale);
                     break;
                 case EditorTool.Stamp:
                     // A stamp with no glyph falls back to a numbered dot. The caption is drawn in
                     // both cases.
-                    if (annotation.Stamp == StampType.None)
+                    if (annotation.Stamp == StampType.NumberCircle)
                     {
                         DrawDot(dc, annotation, scale);
                     }
@@ -171,10 +171,10 @@ public static class AnnotationRenderer
                 case EditorTool.Text:
                     DrawText(dc, annotation, scale);
                     break;
-                // Select and Number have nothing to draw.
+                // Select and Crop have nothing to draw.
                 case EditorTool.Select:
                     break;
-                case EditorTool.Number:
+                case EditorTool.Crop:
                     break;
                 default:
                     DrawStrokeShape(dc, annotation, scale);
@@ -194,7 +194,7 @@ public static class AnnotationRenderer
     {
         var color = WpfGeometry.BrushFromHex(annotation.ColorHex, 1);
         var geometry = WpfGeometry.ToGeometry(AnnotationGeometry.Path(annotation, scale), annotation.Filled);
-        var isShape = annotation.Tool is EditorTool.Rectangle or EditorTool.Ellipse or EditorTool.Capsule;
+        var isShape = annotation.Tool is EditorTool.Rectangle or EditorTool.Ellipse or EditorTool.Polygon;
         // Only closed shapes are filled. Other filled tools still take the stroke path below.
         if (annotation.Filled && isShape)
         {
@@ -203,7 +203,7 @@ public static class AnnotationRenderer
         }
         // Highlights use half opacity so the content underneath stays visible.
         var pen = new System.Windows.Media.Pen(
-            annotation.Tool == EditorTool.Highlight ? WpfGeometry.BrushFromHex(annotation.ColorHex, 0.5) : color,
+            annotation.Tool == EditorTool.Highlighter ? WpfGeometry.BrushFromHex(annotation.ColorHex, 0.5) : color,
             AnnotationGeometry.StrokeWidth(annotation, scale))
         {
             StartLineCap = AnnotationGeometry.UsesButtCap(annotation)

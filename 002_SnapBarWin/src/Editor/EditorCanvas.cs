@@ -182,7 +182,7 @@ public sealed class EditorCanvas : FrameworkElement {
     private void DrawSelectionOverlay(DrawingContext dc, double scale) {
         // With more than one selection, only dashed outlines are drawn and no handles, since
         // handles work on a single annotation.
-        if (_model.Tool == EditorTool.Selection && _model.SelectedIds.Count > 1) {
+        if (_model.Tool == EditorTool.Select && _model.SelectedIds.Count > 1) {
             foreach (var annotation in _model.Annotations.Where(a => _model.SelectedIds.Contains(a.Id))) {
                 var b = AnnotationGeometry.Bounds(annotation);
                 var r = new Rect(b.MinX * scale - 4, b.MinY * scale - 4, b.Width * scale + 8, b.Height * scale + 8);
@@ -191,7 +191,7 @@ public sealed class EditorCanvas : FrameworkElement {
             return;
         }
 
-        if (_model.Tool == EditorTool.Selection && _model.SelectedIndex is { } index) {
+        if (_model.Tool == EditorTool.Select && _model.SelectedIndex is { } index) {
             var annotation = _model.Annotations[index];
             var b = AnnotationGeometry.Bounds(annotation);
             int pushed = 0;
@@ -214,7 +214,7 @@ public sealed class EditorCanvas : FrameworkElement {
                     DrawVertexDot(dc, vertex, scale);
                 }
             } else {
-                if (annotation.Tool == EditorTool.Mask) {
+                if (annotation.Tool == EditorTool.Image) {
                     dc.DrawGeometry(null, MaskDashPen,
                         WpfGeometry.ToGeometry(AnnotationGeometry.Path(annotation, scale), false));
                     foreach (var vertex in annotation.Points) {
@@ -243,7 +243,7 @@ public sealed class EditorCanvas : FrameworkElement {
 
     private static ResizeHandle[] SelectionHandles(Annotation annotation) {
         switch (annotation.Tool) {
-            case EditorTool.Counter:
+            case EditorTool.Stamp:
             case EditorTool.Dot:
             case EditorTool.Check:
             case EditorTool.Text:
@@ -288,7 +288,7 @@ public sealed class EditorCanvas : FrameworkElement {
             // Tolerances are divided by scale so they stay 10 screen pixels at any zoom. At zoom 2
             // this is 5 image pixels.
             double tolerance = 10 / scale;
-            if (annotation.Tool.IsVertexEditable() || annotation.Tool == EditorTool.Mask) {
+            if (annotation.Tool.IsVertexEditable() || annotation.Tool == EditorTool.Image) {
                 var local = AnnotationGeometry.ToObjectSpace(point, annotation);
                 for (int i = 0; i < annotation.Points.Count; i++) {
                     if (annotation.Points[i].DistanceTo(local) <= tolerance) {
@@ -328,7 +328,7 @@ public sealed class EditorCanvas : FrameworkElement {
                 return new DragMode(DragKind.Resize, index, -1, handle);
             }
         }
-        if (annotation.Tool == EditorTool.Mask) {
+        if (annotation.Tool == EditorTool.Image) {
             for (int i = 0; i < annotation.Points.Count; i++) {
                 if (annotation.Points[i].DistanceTo(local) <= tolerance) {
                     return new DragMode(DragKind.Vertex, index, i, default);
@@ -339,13 +339,13 @@ public sealed class EditorCanvas : FrameworkElement {
     }
 
     private static int? MergeNeighborIndex(Annotation annotation, int vi, double scale) {
-        if (!annotation.Tool.IsVertexEditable() && annotation.Tool != EditorTool.Mask) return null;
+        if (!annotation.Tool.IsVertexEditable() && annotation.Tool != EditorTool.Image) return null;
         int count = annotation.Points.Count;
         int minCount = annotation.Tool == EditorTool.Line || annotation.Tool == EditorTool.Arrow ? 2 : 3;
         // Merging never takes a line or arrow below 2 points or a closed shape below 3. An index
         // that is out of range is ignored.
         if (count <= minCount || vi >= count) return null;
-        bool closed = annotation.Tool == EditorTool.Polygon || annotation.Tool == EditorTool.Mask;
+        bool closed = annotation.Tool == EditorTool.Polygon || annotation.Tool == EditorTool.Image;
         var neighbors = new List<int>();
         if (closed) {
             // Closed shapes wrap around, so the first vertex neighbours the last. For 5 points,
@@ -394,7 +394,7 @@ public sealed class EditorCanvas : FrameworkElement {
         switch (mode.Kind) {
             case DragKind.Move:
                 clone.Points = original.Points.Select(p => new PointD(p.X + delta.Width, p.Y + delta.Height)).ToList();
-                if (original.Tool == EditorTool.Mask) {
+                if (original.Tool == EditorTool.Image) {
                     clone.ImageFrame = original.ImageFrame.OffsetBy(delta.Width, delta.Height);
                 }
                 break;
@@ -440,7 +440,7 @@ public sealed class EditorCanvas : FrameworkElement {
                         // For example, font 20 with bounds height 40 resized to 60 gives 30. The
                         // floor of 6 keeps text readable.
                         clone.FontSize = Math.Max(6, original.FontSize * newBounds.Height / bounds.Height);
-                    } else if (clone.Tool == EditorTool.Counter || clone.Tool == EditorTool.Dot || clone.Tool == EditorTool.Check) {
+                    } else if (clone.Tool == EditorTool.Stamp || clone.Tool == EditorTool.Dot || clone.Tool == EditorTool.Check) {
                         double diameter = Math.Min(newBounds.Width, newBounds.Height);
                         // Stamps are drawn from one centre point with a diameter of eight times
                         // the stroke width, so the width becomes the smaller side of the new box
@@ -456,7 +456,7 @@ public sealed class EditorCanvas : FrameworkElement {
                         clone.Points = original.Points.Select(Map).ToList();
                         // The mask image frame is scaled only for corner handles; edge handles
                         // reshape the outline but leave the frame where it is.
-                        if (original.Tool == EditorTool.Mask && mode.Handle.IsCorner) {
+                        if (original.Tool == EditorTool.Image && mode.Handle.IsCorner()) {
                             clone.ImageFrame = new RectD(
                                 newBounds.MinX + (original.ImageFrame.MinX - bounds.MinX) * sx,
                                 newBounds.MinY + (original.ImageFrame.MinY - bounds.MinY) * sy,
@@ -502,7 +502,7 @@ public sealed class EditorCanvas : FrameworkElement {
         _startPoint = p;
         CaptureMouse();
         switch (_model.Tool) {
-            case EditorTool.Selection:
+            case EditorTool.Select:
                 _dragMode = ModeAt(p, scale);
                 // The annotation is captured before any change. It is the fixed base for
                 // Transformed and for the move threshold.
@@ -515,18 +515,18 @@ public sealed class EditorCanvas : FrameworkElement {
                 }
                 InvalidateVisual();
                 break;
-            case EditorTool.Counter:
+            case EditorTool.Stamp:
             case EditorTool.Dot:
             case EditorTool.Check:
                 var stampAnn = NewAnnotation(p);
-                stampAnn.Hollow = _model.DotStyle == DotStyle.Outline;
-                stampAnn.LabelOutside = _model.DotStyle == DotStyle.Outline;
+                stampAnn.Hollow = _model.DotStyle == DotStyle.Hollow;
+                stampAnn.LabelOutside = _model.DotStyle == DotStyle.Hollow;
                 // Only counters show a name.
-                stampAnn.ShowName = _model.Tool == EditorTool.Counter && _model.StampShowName;
+                stampAnn.ShowName = _model.Tool == EditorTool.Stamp && _model.StampShowName;
                 switch (_model.Tool) {
-                    case EditorTool.Counter:
+                    case EditorTool.Stamp:
                         stampAnn.Stamp = _model.StampType;
-                        if (_model.StampType == StampType.Numbered) {
+                        if (_model.StampType == StampType.NumberCircle) {
                             // Numbered counters and dots take the next number now. The counter is
                             // advanced only once the badge is committed on mouse-up.
                             stampAnn.Text = _model.NextDotNumber.ToString();
@@ -573,7 +573,7 @@ public sealed class EditorCanvas : FrameworkElement {
         var p = ImagePoint(e.GetPosition(this));
         double scale = Scale;
         switch (_model.Tool) {
-            case EditorTool.Selection:
+            case EditorTool.Select:
                 if (_marqueeEligible) {
                     var rect = RectD.FromPoints(_startPoint, p);
                     _marqueeRect = rect;
@@ -597,7 +597,7 @@ public sealed class EditorCanvas : FrameworkElement {
                     InvalidateVisual();
                 }
                 break;
-            case EditorTool.Counter:
+            case EditorTool.Stamp:
             case EditorTool.Dot:
             case EditorTool.Check:
                 if (_model.Draft is { } stampDraft) {
@@ -640,7 +640,7 @@ public sealed class EditorCanvas : FrameworkElement {
         ReleaseMouseCapture();
         var p = ImagePoint(e.GetPosition(this));
         switch (_model.Tool) {
-            case EditorTool.Selection:
+            case EditorTool.Select:
                 // After a vertex drag, a vertex that ends up within the merge tolerance of a
                 // neighbour is dropped. This is how corners are deleted by dragging them onto each
                 // other.
@@ -697,15 +697,15 @@ public sealed class EditorCanvas : FrameworkElement {
     /// rotation. A double-click on text removes it and reopens it for editing.
     /// </summary>
     private void HandleDoubleClick(PointD point, double scale) {
-        if (_model.Tool != EditorTool.Selection) return;
+        if (_model.Tool != EditorTool.Select) return;
         double tolerance = 8 / scale;
         for (int index = _model.Annotations.Count - 1; index >= 0; index--) {
             var annotation = _model.Annotations[index];
-            if ((annotation.Tool.IsVertexEditable() || annotation.Tool == EditorTool.Mask)
+            if ((annotation.Tool.IsVertexEditable() || annotation.Tool == EditorTool.Image)
                 && AnnotationGeometry.NearestSegmentPoint(annotation, AnnotationGeometry.ToObjectSpace(point, annotation)) is { } nearest
-                && nearest.Dist <= tolerance + annotation.Width / 2) {
+                && nearest.Distance <= tolerance + annotation.Width / 2) {
                 _model.BeginMutation();
-                annotation.Points.Insert(nearest.Index + 1, nearest.Point);
+                annotation.Points.Insert(nearest.SegmentIndex + 1, nearest.Point);
                 _model.SelectedId = annotation.Id;
                 _model.Notify();
                 return;
@@ -725,9 +725,9 @@ public sealed class EditorCanvas : FrameworkElement {
                     new(r.MinX, r.MinY), new(r.MaxX, r.MinY), new(r.MaxX, r.MaxY), new(r.MinX, r.MaxY)
                 }.Select(p => AnnotationGeometry.Rotate(p, annotation.Rotation, center)).ToList();
                 _model.BeginMutation();
-                if (AnnotationGeometry.NearestSegmentPoint(mask, point) is { Dist: var d } nearest
+                if (AnnotationGeometry.NearestSegmentPoint(mask, point) is { Distance: var d } nearest
                     && d <= tolerance + annotation.Width / 2) {
-                    mask.Points.Insert(nearest.Index + 1, nearest.Point);
+                    mask.Points.Insert(nearest.SegmentIndex + 1, nearest.Point);
                 }
                 _model.Annotations[index] = mask;
                 _model.SelectedId = mask.Id;

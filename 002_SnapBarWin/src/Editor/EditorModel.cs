@@ -154,7 +154,7 @@ public sealed class EditorModel
         if (recordUndo) PushUndo();
         Annotations.Add(annotation);
         // Inserted images do not add to the recent colours.
-        if (annotation.Tool != SnapBar.Core.EditorTool.ImageInsert)
+        if (annotation.Tool != SnapBar.Core.EditorTool.Image)
             NoteColorUsed(annotation.ColorHex);
         Notify();
     }
@@ -317,7 +317,7 @@ public sealed class EditorModel
             a.Points = a.Points.Select(p => new PointD(p.X - target.X, p.Y - target.Y)).ToList();
             // embedded raster: like on macOS the draw bounds offset too, so the image keeps
             // its position relative to the cropped canvas (app parity)
-            if (a.Tool == SnapBar.Core.EditorTool.ImageInsert)
+            if (a.Tool == SnapBar.Core.EditorTool.Image)
                 a.ImageFrame = a.ImageFrame.OffsetBy(-target.X, -target.Y);
         }
         Notify();
@@ -352,7 +352,7 @@ public sealed class EditorModel
         foreach (var a in Annotations)
         {
             a.Points = a.Points.Select(p => new PointD(p.X + l, p.Y + t)).ToList();
-            if (a.Tool == SnapBar.Core.EditorTool.ImageInsert)
+            if (a.Tool == SnapBar.Core.EditorTool.Image)
                 a.ImageFrame = a.ImageFrame.OffsetBy(l, t);
         }
         Notify();
@@ -371,7 +371,7 @@ public sealed class EditorModel
     internal static int RenderOrder(SnapBar.Core.EditorTool tool) => tool switch
     {
         SnapBar.Core.EditorTool.Blur => 0,
-        SnapBar.Core.EditorTool.ImageInsert => 1,
+        SnapBar.Core.EditorTool.Image => 1,
         SnapBar.Core.EditorTool.Text => 3,
         _ => 2
     };

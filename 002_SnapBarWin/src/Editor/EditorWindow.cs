@@ -28,13 +28,13 @@ public sealed class EditorWindow : System.Windows.Window
     };
 
     private static readonly EditorTool[] DrawGroup =
-        { EditorTool.Pencil, EditorTool.Highlighter, EditorTool.Line, EditorTool.Arrow, EditorTool.Rectangle, EditorTool.Ellipse };
+        { EditorTool.Pen, EditorTool.Highlighter, EditorTool.Line, EditorTool.Arrow, EditorTool.Rectangle, EditorTool.Ellipse };
 
     // Tool buttons: glyph, whether the glyph is an MDL2 one, and the tooltip.
     private static readonly (EditorTool Tool, string Glyph, bool Mdl2, string Tip)[] ToolDefs =
     {
         (EditorTool.Select, "\uE7C9", true, "Select — drag to move/resize, double-click a line for a vertex"),
-        (EditorTool.Pencil, "\uE70F", true, "Pencil"),
+        (EditorTool.Pen, "\uE70F", true, "Pencil"),
         (EditorTool.Highlighter, "\uE7E6", true, "Highlighter"),
         (EditorTool.Line, "╱", false, "Line"),
         (EditorTool.Arrow, "\uE72A", true, "Arrow"),
@@ -100,9 +100,9 @@ public sealed class EditorWindow : System.Windows.Window
     private static Style ToolbarButtonStyle =>
         (Style)System.Windows.Application.Current.Resources["ToolbarButton"];
 
-    public static void Show(BitmapSource image, System.Collections.Generic.List<Annotation> annotations = null)
+    public static void Show(BitmapSource image, System.Collections.Generic.List<Annotation> history = null)
     {
-        var window = new EditorWindow(image, annotations);
+        var window = new EditorWindow(image, history);
         window.Show();
         window.Activate();
     }
@@ -309,7 +309,7 @@ public sealed class EditorWindow : System.Windows.Window
 
     private static string DrawToolLabel(EditorTool tool) => tool switch
     {
-        EditorTool.Pencil => "Draw",
+        EditorTool.Pen => "Draw",
         EditorTool.Highlighter => "Highlight",
         EditorTool.Line => "Line",
         EditorTool.Arrow => "Arrow",
@@ -352,7 +352,7 @@ public sealed class EditorWindow : System.Windows.Window
     {
         var dropdownButton = new Button
         {
-            Content = DrawDropdownContent(EditorTool.Pencil),
+            Content = DrawDropdownContent(EditorTool.Pen),
             ToolTip = "Drawing tools",
             Style = ToolbarButtonStyle,
             Margin = new Thickness(1, 0, 1, 0),
@@ -682,7 +682,7 @@ public sealed class EditorWindow : System.Windows.Window
             ToolTip = "Solid or hollow badge",
             Focusable = false,
         };
-        _hollowCheck.Checked += (_, _) => { if (!_syncing) _model.DotStyle = DotStyle.Outlined; };
+        _hollowCheck.Checked += (_, _) => { if (!_syncing) _model.DotStyle = DotStyle.Hollow; };
         _hollowCheck.Unchecked += (_, _) => { if (!_syncing) _model.DotStyle = DotStyle.Solid; };
         _numberBox = new TextBox
         {
@@ -1028,7 +1028,7 @@ public sealed class EditorWindow : System.Windows.Window
             }
             var drawMode = DrawGroup.Contains(_model.Tool);
             // Outside the draw group the dropdown falls back to showing the pencil, unhighlighted.
-            _drawToolDropdown.Content = DrawDropdownContent(drawMode ? _model.Tool : EditorTool.Pencil);
+            _drawToolDropdown.Content = DrawDropdownContent(drawMode ? _model.Tool : EditorTool.Pen);
             _drawToolDropdown.Background = drawMode
                 ? (MediaBrush)Application.Current.Resources["ToolbarChecked"]
                 : MediaBrushes.Transparent;
@@ -1078,9 +1078,9 @@ public sealed class EditorWindow : System.Windows.Window
                 }
             }
             _namesCheck.IsChecked = _model.StampShowName;
-            _dotPanel.Visibility = _model.Tool == EditorTool.Stamp && _model.StampType == StampType.Number
+            _dotPanel.Visibility = _model.Tool == EditorTool.Stamp && _model.StampType == StampType.NumberCircle
                 ? Visibility.Visible : Visibility.Collapsed;
-            _hollowCheck.IsChecked = _model.DotStyle == DotStyle.Outlined;
+            _hollowCheck.IsChecked = _model.DotStyle == DotStyle.Hollow;
             _numberBox.Text = _model.NextDotNumber.ToString();
             _undoButton.IsEnabled = _model.CanUndo;
             _redoButton.IsEnabled = _model.CanRedo;
@@ -1092,7 +1092,7 @@ public sealed class EditorWindow : System.Windows.Window
                 // SelectedIds is non-empty but SelectedIndex has no value (for example, with more
                 // than one element selected). All per-element options then hide or read as
                 // unchecked.
-                _selFillCheck.Visibility = selected?.Tool is EditorTool.Rectangle or EditorTool.Ellipse or EditorTool.Callout
+                _selFillCheck.Visibility = selected?.Tool is EditorTool.Rectangle or EditorTool.Ellipse or EditorTool.Polygon
                     ? Visibility.Visible : Visibility.Collapsed;
                 _selFillCheck.IsChecked = selected?.Filled ?? false;
                 _selNameCheck.Visibility = selected?.Tool == EditorTool.Stamp ? Visibility.Visible : Visibility.Collapsed;

@@ -410,7 +410,9 @@ public sealed class EditorCanvas : FrameworkElement {
                     bool shaped = original.Rotation == 0;
                     bool endpoints = original.Tool == EditorTool.Line || original.Tool == EditorTool.Arrow;
                     // Only polygon corners and the two ends of a line or arrow snap; the inner
-                    // points of a polyline never do.
+                    // points of a polyline never do. The indicator from the last move is cleared
+                    // first, so a vertex that neither snaps nor merges shows none.
+                    _model.SnapIndicator = null;
                     if (shaped && (original.Tool == EditorTool.Polygon || (endpoints && vi == 0 || endpoints && vi == clone.Points.Count - 1))) {
                         if (_model.SnapPoint(p, clone.Id, 12 / scale) is { } point) {
                             p = point;

@@ -131,7 +131,9 @@ public sealed class EditorModel
     private void PushUndo()
     {
         // Annotations are deep-cloned because they are edited in place. The image is kept by
-        // reference and relies on being frozen. Any new edit discards the redo branch.
+        // reference and relies on being frozen. Any new edit discards the redo branch and ends a
+        // run of recolours or width changes.
+        _colorUndoId = _widthUndoId = null;
         _undoStack.Add(new Snapshot(BaseImage, Annotations.Select(a => a.Clone()).ToList(), NextDotNumber));
         _redoStack.Clear();
         IsDirty = true;
@@ -145,7 +147,11 @@ public sealed class EditorModel
     public bool CanRedo => _redoStack.Count > 0;
     public bool IsDirty { get; private set; }
 
-    public void MarkSaved() => IsDirty = false;
+    public void MarkSaved()
+    {
+        IsDirty = false;
+        _colorUndoId = _widthUndoId = null;
+    }
 
     public void Notify() => Changed?.Invoke();
 
@@ -167,7 +173,8 @@ public sealed class EditorModel
     {
         if (SelectedIndex is not int i || Annotations[i].ColorHex == newColorHex) return;
         // A new undo step is pushed only when the selection differs from the one that last
-        // recorded a recolour. Repeated recolours of one shape therefore collapse into one step.
+        // recorded a recolour, or another step, an undo or a save came between. Repeated
+        // recolours of one shape therefore collapse into one step.
         if (_colorUndoId != SelectedId) { PushUndo(); _colorUndoId = SelectedId; }
         Annotations[i].ColorHex = newColorHex;
         Notify();
@@ -405,6 +412,7 @@ public sealed class EditorModel
         // snapshot.
         Annotations = snapshot.Annotations.Select(a => a.Clone()).ToList();
         NextDotNumber = snapshot.NextDotNumber;
+        _colorUndoId = _widthUndoId = null;
         Notify();
     }
 }

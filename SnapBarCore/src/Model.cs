@@ -64,7 +64,7 @@ public sealed class Annotation
     /// </summary>
     public Annotation Clone()
     {
-        var copy = new Annotation
+        return new Annotation
         {
             Id = Id,
             Tool = Tool,
@@ -84,7 +84,6 @@ public sealed class Annotation
             ShowName = ShowName,
             Filled = Filled,
         };
-        return copy;
     }
 }
 

@@ -25,8 +25,8 @@ public static class ProjectIO
         // Null properties are left out on write, so stamp and imageFrame only appear for their own
         // tools, and nullable flags missing on read fall back to defaults.
         var o = new JsonSerializerOptions { DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull };
-        o.Converters.Add(new CGPointConverter());
-        o.Converters.Add(new CGRectConverter());
+        o.Converters.Add(new PointDConverter());
+        o.Converters.Add(new RectDConverter());
         return o;
     }
 
@@ -70,7 +70,7 @@ public static class ProjectIO
         public static AnnotationDto From(Annotation a) => new AnnotationDto
         {
             Tool = a.Tool.RawValue(),
-            Stamp = a.Tool == EditorTool.Stamp ? a.Stamp.RawValue() : (string?)null,
+            Stamp = a.Tool == EditorTool.Stamp ? a.Stamp.RawValue() : null,
             Points = new List<PointD>(a.Points),
             Color = a.ColorHex,
             Width = a.Width,
@@ -78,7 +78,7 @@ public static class ProjectIO
             FontSize = a.FontSize,
             HeadScale = a.HeadScale,
             Rotation = a.Rotation,
-            ImageFrame = a.Tool == EditorTool.Image ? a.ImageFrame : (RectD?)null,
+            ImageFrame = a.Tool == EditorTool.Image ? a.ImageFrame : null,
             Hollow = a.Hollow,
             LabelOutside = a.LabelOutside,
             ShowName = a.ShowName,
@@ -91,10 +91,9 @@ public static class ProjectIO
             // An unknown tool name skips the whole annotation.
             if (Tool.FromRawValue<EditorTool>() is not { } tool) return null;
 
-            var hasStamp = this.Stamp != null;
-            // An unrecognized stamp name gives null, and the annotation then keeps its default
-            // stamp.
-            var stamp = hasStamp ? this.Stamp.FromRawValue<StampType>() : (StampType?)null;
+            // A missing or unrecognized stamp name gives null, and the annotation then keeps its
+            // default stamp.
+            var stamp = Stamp?.FromRawValue<StampType>();
 
             // A missing labelOutside is true only for hollow dots and hollow number-circle stamps.
             // A missing showName or filled is false.
@@ -228,8 +227,8 @@ public static class ProjectIO
         return stream.ToArray();
     }
 
-    /// <summary>ImageAnnotationCodable-equivalent [x,y] pair for CGPoint.</summary>
-    private sealed class CGPointConverter : JsonConverter<PointD>
+    /// <summary>A <see cref="PointD"/> as an [x, y] pair.</summary>
+    private sealed class PointDConverter : JsonConverter<PointD>
     {
         public override PointD Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
         {
@@ -251,8 +250,8 @@ public static class ProjectIO
         }
     }
 
-    /// <summary>ImageAnnotationCodable-equivalent [[x, y], [w, h]] for CGRect.</summary>
-    private sealed class CGRectConverter : JsonConverter<RectD>
+    /// <summary>A <see cref="RectD"/> as [[x, y], [w, h]].</summary>
+    private sealed class RectDConverter : JsonConverter<RectD>
     {
         /// <summary>
         /// Example: [[10, 20], [30, 40]] reads as X 10, Y 20, Width 30, Height 40.

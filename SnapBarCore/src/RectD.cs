@@ -53,13 +53,13 @@ public readonly record struct RectD(double X, double Y, double Width, double Hei
         MinX < other.MaxX && other.MinX < MaxX && MinY < other.MaxY && other.MinY < MaxY;
 
     public RectD Intersection(RectD other) {
-        var lo = Math.Max(MinX, other.MinX);
-        var eo = Math.Max(MinY, other.MinY);
-        var hi = Math.Min(MaxX, other.MaxX);
-        var lo_ = Math.Min(MaxY, other.MaxY);
+        var left = Math.Max(MinX, other.MinX);
+        var top = Math.Max(MinY, other.MinY);
+        var right = Math.Min(MaxX, other.MaxX);
+        var bottom = Math.Min(MaxY, other.MaxY);
         // No overlap, or overlap along an edge only, returns Zero instead of a negative size.
-        if (hi <= lo || lo_ <= eo) return Zero;
-        return FromLTRB(lo, eo, hi, lo_);
+        if (right <= left || bottom <= top) return Zero;
+        return FromLTRB(left, top, right, bottom);
     }
 
     /// <summary>Snap outward to the nearest whole pixels (pixel-exact output).</summary>

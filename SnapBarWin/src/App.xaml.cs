@@ -70,9 +70,7 @@ public partial class App : System.Windows.Application
 	/// first — quitting closes the editor windows and would otherwise lose them silently.</summary>
 	private void RequestQuit()
 	{
-		var dirty = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(
-			System.Linq.Enumerable.OfType<EditorWindow>(Windows),
-			w => w.HasUnsavedChanges));
+		var dirty = Windows.OfType<EditorWindow>().Where(w => w.HasUnsavedChanges).ToList();
 		if (dirty.Count > 0)
 		{
 			// Other apps stay open while the dialog is up; bring an unsaved editor to the front

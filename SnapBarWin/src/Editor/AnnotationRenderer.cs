@@ -147,8 +147,8 @@ public static class AnnotationRenderer
                     // part inside the outline shows.
                     dc.PushClip(WpfGeometry.ToGeometry(AnnotationGeometry.Path(annotation, scale), true));
                     pushed++;
-                    var ifr = annotation.ImageFrame;
-                    dc.DrawImage(cached, new System.Windows.Rect(ifr.X * scale, ifr.Y * scale, ifr.Width * scale, ifr.Height * scale));
+                    var frame = annotation.ImageFrame;
+                    dc.DrawImage(cached, new System.Windows.Rect(frame.X * scale, frame.Y * scale, frame.Width * scale, frame.Height * scale));
                     break;
                 }
                 case EditorTool.Dot:

@@ -407,13 +407,13 @@ public sealed class EditorCanvas : FrameworkElement {
                     var p = new PointD(original.Points[vi].X + localDelta.Width, original.Points[vi].Y + localDelta.Height);
                     // Snapping only runs on unrotated annotations, because snap targets are in
                     // image space while the vertex lives in object space.
-                    bool shaped = original.Rotation == 0;
+                    bool unrotated = original.Rotation == 0;
                     bool endpoints = original.Tool == EditorTool.Line || original.Tool == EditorTool.Arrow;
                     // Only polygon corners and the two ends of a line or arrow snap; the inner
                     // points of a polyline never do. The indicator from the last move is cleared
                     // first, so a vertex that neither snaps nor merges shows none.
                     _model.SnapIndicator = null;
-                    if (shaped && (original.Tool == EditorTool.Polygon || (endpoints && vi == 0 || endpoints && vi == clone.Points.Count - 1))) {
+                    if (unrotated && (original.Tool == EditorTool.Polygon || (endpoints && vi == 0 || endpoints && vi == clone.Points.Count - 1))) {
                         if (_model.SnapPoint(p, clone.Id, 12 / scale) is { } point) {
                             p = point;
                             _model.SnapIndicator = point;

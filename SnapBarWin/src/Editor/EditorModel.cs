@@ -267,7 +267,7 @@ public sealed class EditorModel
         if (removed.Any(a => a.IsNumberBadge))
         {
             int maxDot = Annotations.Where(a => a.IsNumberBadge)
-                .Select(a => int.TryParse(a.Text, out int nn) ? nn : 0).DefaultIfEmpty(0).Max();
+                .Select(a => int.TryParse(a.Text, out int n) ? n : 0).DefaultIfEmpty(0).Max();
             NextDotNumber = maxDot + 1;
         }
         SelectedIds = new();

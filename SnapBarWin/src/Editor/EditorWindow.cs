@@ -406,7 +406,7 @@ public sealed class EditorWindow : System.Windows.Window
         panel.Children.Add(Glyph(glyph, mdl2));
         panel.Children.Add(new TextBlock
         {
-            Text = "\uE70D", // ChevronDown — the dropdown affordance
+            Text = GlyphChar(Mdl2.ChevronDown), // the dropdown affordance
             Style = (Style)System.Windows.Application.Current.Resources["ToolbarGlyph"],
             FontSize = 9,
             Margin = new Thickness(3, 1, 0, 0),
@@ -865,11 +865,7 @@ public sealed class EditorWindow : System.Windows.Window
 
     private UIElement BuildCanvasPopupContent()
     {
-        TextBox Field()
-        {
-            var box = new TextBox { Width = 50, Margin = new Thickness(4, 2, 8, 2), Text = "0" };
-            return box;
-        }
+        TextBox Field() => new TextBox { Width = 50, Margin = new Thickness(4, 2, 8, 2), Text = "0" };
 
         var top = Field();
         var left = Field();
@@ -1103,7 +1099,7 @@ public sealed class EditorWindow : System.Windows.Window
                 // the glyph.
                 _deleteButton.Content = _model.SelectedIds.Count > 1
                     ? GlyphContent(Mdl2.Delete, _model.SelectedIds.Count.ToString())
-                    : (object)Glyph(Mdl2.Delete);
+                    : Glyph(Mdl2.Delete);
                 // Flatten is offered only when the model reports a single selected index.
                 _flattenButton.Visibility = _model.SelectedIndex.HasValue ? Visibility.Visible : Visibility.Collapsed;
             }
